@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -80,8 +81,8 @@ public class ProgramTests(StandIn standIn) : IClassFixture<StandIn>
         Assert.True(Guid.TryParse(Path.GetFileNameWithoutExtension(name), out _), name);
         Assert.EndsWith(".png", name);
         Assert.Equal("\x89PNG\r\n\x1a\nIHDR", string.Concat(png.Take(8).Concat(png.Skip(12).Take(4)).Select(b => (char)b)));
-        Assert.Equal(800, ReadBigEndian(png, 16));
-        Assert.Equal(600, ReadBigEndian(png, 20));
+        Assert.Equal(800, BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)));
+        Assert.Equal(600, BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)));
     }
 
     [Fact]
@@ -93,7 +94,4 @@ public class ProgramTests(StandIn standIn) : IClassFixture<StandIn>
         Assert.Equal(0, exitCode);
         Assert.Empty(files);
     }
-
-    static int ReadBigEndian(byte[] bytes, int offset) =>
-        bytes[offset] << 24 | bytes[offset + 1] << 16 | bytes[offset + 2] << 8 | bytes[offset + 3];
 }
