@@ -54,7 +54,7 @@ namespace BingRestClient
 
                                     foreach (var point in item.Elements(rsIndex_ResourceSet_ResourcesIndex_Location_Point))
                                     {
-                                        SearchProvider_WriteLine.WriteLine("\t{0}\t", point.Value);
+                                        SearchProvider_WriteLine.WriteLine("\t{0}\t", string.Join(", ", point.Elements().Select(coordinate => coordinate.Value)));
                                     }
                 }
             }

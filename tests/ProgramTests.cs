@@ -66,9 +66,9 @@ public class ProgramTests(StandIn standIn) : IClassFixture<StandIn>
         var (output, _, _) = Run(standIn.Port);
 
         Assert.Equal(
-            "Manchester, Greater Manchester, United Kingdom\n\t53.4808-2.2426\t\n" +
-            "Manchester, NH, United States\n\t42.9956-71.4548\t\n" +
-            "Manchester, CT, United States\n\t41.7759-72.5215\t\n",
+            "Manchester, Greater Manchester, United Kingdom\n\t53.4808, -2.2426\t\n" +
+            "Manchester, NH, United States\n\t42.9956, -71.4548\t\n" +
+            "Manchester, CT, United States\n\t41.7759, -72.5215\t\n",
             output);
     }
 
