@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Collections.Generic;
 using System.Configuration;
-using SearchProvider_WriteLine = System.Console;
 using System.Xml.Linq;
 
 namespace BingRestClient
@@ -50,17 +49,17 @@ namespace BingRestClient
                     // Element returns null when a Location has no Name, and reading Value on it
                     // throws NullReferenceException, which the WebException handler does not
                     // catch.
-                    SearchProvider_WriteLine.WriteLine(item.Element(rsIndex_ResourceSet_ResourcesIndex_Location_Name).Value);
+                    Console.WriteLine(item.Element(rsIndex_ResourceSet_ResourcesIndex_Location_Name).Value);
 
                                     foreach (var point in item.Elements(rsIndex_ResourceSet_ResourcesIndex_Location_Point))
                                     {
-                                        SearchProvider_WriteLine.WriteLine("\t{0}\t", string.Join(", ", point.Elements().Select(coordinate => coordinate.Value)));
+                                        Console.WriteLine("\t{0}\t", string.Join(", ", point.Elements().Select(coordinate => coordinate.Value)));
                                     }
                 }
             }
             catch (WebException ex)
             {
-                SearchProvider_WriteLine.WriteLine(ex.Message);
+                Console.WriteLine(ex.Message);
             }
 
             //images
@@ -96,7 +95,7 @@ namespace BingRestClient
             }
             catch (WebException ex)
             {
-                SearchProvider_WriteLine.WriteLine(ex.Message);
+                Console.WriteLine(ex.Message);
             }
 
 
