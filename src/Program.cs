@@ -37,14 +37,14 @@ namespace BingRestClient
 
                 // Walks ResourceSets, then ResourceSet, then Resources, then Location; if any
                 // level is missing, nothing is printed and no error is raised.
-                IEnumerable<XElement> elementIndex =
+                IEnumerable<XElement> locations =
                     from restIndex in xmlFile.Elements(rsIndex)
                         from restIndex_ResourceSet in restIndex.Elements(rsIndex_ResourceSet)
                             from restIndex_ResourceSet_ResourcesIndex in restIndex_ResourceSet.Elements(rsIndex_ResourceSet_ResourcesIndex)
                                 from restIndex_ResourceSet_ResourcesIndex_Location in restIndex_ResourceSet_ResourcesIndex.Elements(rsIndex_ResourceSet_ResourcesIndex_Location)
                                     select restIndex_ResourceSet_ResourcesIndex_Location;
 
-                foreach (var item in elementIndex)
+                foreach (var item in locations)
                 {
                     // Element returns null when a Location has no Name, and reading Value on it
                     // throws NullReferenceException, which the WebException handler does not
